@@ -1,0 +1,145 @@
+using System;
+
+namespace Common.SimpleImageProcessing
+{
+	public static class ImgSparse
+	{
+		public static Img Sparse(this Img img, string method, double ProcentualCoverage = 20)
+		{
+			method = method.ToUpper();
+			
+			Img imgout = null;
+			
+			switch(method)
+			{
+				case "RANDOM":
+					 imgout = SparseRandom(img.Clone(),ProcentualCoverage);
+					 break;
+				case "FLOYD":
+					 imgout = SparseFloyd(img.Clone(),ProcentualCoverage);
+					 break;
+				case "UNIFORM":	// https://en.wikipedia.org/wiki/Hexagonal_periodic_structure
+					 imgout = SparseTriangular(img.Clone(),ProcentualCoverage);
+					 break;;
+				default:
+					 imgout = SparseRandom(img.Clone(),ProcentualCoverage);
+					 break;;
+					 
+			}
+			
+			img.data = imgout.data;
+			img.width = imgout.width;
+			img.height = imgout.height;
+			return img;
+		}
+		
+		static float Clamp(float x, float min, float max)
+		{
+			if(x < min) x = min;
+			if(x > max) x = max;
+			return x;
+		}
+		static float MakeRandomFromRange(Random R, float min, float max)
+		{
+			double v = R.NextDouble()*(max - min) + min;
+			return (float)v;
+		}
+
+		public static Img SparseRandom(this Img img, double ProcentualCoverage = 20)
+		{
+			Img next = img;
+			
+			Img allcenter = next.EmptyClone();
+			Random r = new Random();
+
+			double pointsPROC = ((double)ProcentualCoverage)/100;
+			
+			for(int y = 0; y < next.height; y++)
+			{
+				for(int x = 0; x < next.width; x++)
+				{
+					double rnd = r.NextDouble(); // 0..1
+					
+					if(rnd < pointsPROC)
+					{
+						float valu = next.data[y*next.width + x];
+						if(valu == 0) valu = 1;
+						allcenter.data[y*allcenter.width + x] = valu;
+					}
+				}
+			}
+			
+			img.data = allcenter.data;
+			img.width = allcenter.width;
+			img.height = allcenter.height;
+			return img;
+		}
+
+		public static Img SparseFloyd(this Img img, double coveragePROC = 20)
+		{
+			Img next = img;
+			Random r = new Random();
+
+			float threshold_for_dithering = (float) ((255d*coveragePROC)/100);
+
+			Img noise = new Img(next.width, next.height, 0, Bitness.Gray8);
+			
+			for(int yyy = 0; yyy < noise.data.Length; yyy++)
+			{
+				float rnd = MakeRandomFromRange(r, threshold_for_dithering - 3, threshold_for_dithering + 3);
+				float val = Clamp(rnd, 0, 255);
+				noise.data[yyy] = val;
+			}
+			
+			Img binary = ImgFilter.Floyd(noise.Clone(), 0, 255, 128);
+			Img centersSparsed = next.EmptyClone();
+			
+			for(int yyy = 0; yyy < binary.data.Length; yyy++)
+			{
+				if(binary.data[yyy] == 255)
+				{
+					float valu = next.data[yyy];
+					if(valu == 0) valu = 1;
+					centersSparsed.data[yyy] = valu;
+				}
+			}
+			
+			img.data = centersSparsed.data;
+			img.width = centersSparsed.width;
+			img.height = centersSparsed.height;
+			return img;
+		}
+
+		public static Img SparseTriangular(this Img img, double coveragePROC = 20)
+		{
+			Img next = img;
+			
+			// (pi*r*r)/(2*r*r*sqrt(3)/2) - coverage
+			//69.7668%, R=sqrt(2/sqrt(3)*(100/69.7668)), d=sqrt(3/(2*sqrt(3))*(100/69.7668))
+			//75%...........R=sqrt(2/sqrt(3)*(100/75)),........d=sqrt(3/(2*sqrt(3))*(100/75))
+			//80%...........R=sqrt(2/sqrt(3)*(100/80)),........d=sqrt(3/(2*sqrt(3))*(100/80))
+			//85%...........R=sqrt(2/sqrt(3)*(100/85)),........d=sqrt(3/(2*sqrt(3))*(100/85))
+
+			double d = Math.Sqrt(2/Math.Sqrt(3.0)*(100.0/coveragePROC));
+			double r = Math.Sqrt(3.0/(2*Math.Sqrt(3.0))*(100.0/coveragePROC));
+			
+			int iStartHorSep = 0;
+			Img allcenter = next.EmptyClone();
+			for(double fy = 0; fy < next.height; fy += r)
+			{
+				int Y = (int)fy;
+				for(double fx = (iStartHorSep % 2)*d/2; fx < next.width; fx += d)
+				{
+					int X = (int)fx;
+					allcenter.data[Y*allcenter.width + X] = next.data[Y*next.width + X];
+				}
+				iStartHorSep++;
+			}
+			
+			img.data = allcenter.data;
+			img.width = allcenter.width;
+			img.height = allcenter.height;
+			return img;
+		}
+	}
+}
