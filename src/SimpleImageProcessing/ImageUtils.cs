@@ -1,4 +1,5 @@
 using Fei.Imaging;
+using Fei.Imaging.RIPL;
 using System.Drawing.Drawing2D;
 
 namespace Common.SimpleImageProcessing

@@ -332,7 +332,7 @@ namespace Common.SimpleImageProcessing
                 List<float> xs = shifts.SelectMany(x => x.Select(y => y.Location.X)).OrderBy(x => x).ToList();
                 List<float> ys = shifts.SelectMany(x => x.Select(y => y.Location.Y)).OrderBy(x => x).ToList();
 
-                var point = new PointF(xs[shifts.Count / 2], ys[shifts.Count / 2]);
+                var point = new PointF(xs[xs.Count / 2], ys[ys.Count / 2]);
 
                 result.ShiftInPixels = point;
                 ComputeError(pixelerror, result, shifts);
@@ -457,7 +457,7 @@ namespace Common.SimpleImageProcessing
                 // take 5 results and compute the average
                 float sumX = 0;
                 float sumY = 0;
-                for (int i = shifts.Count / 2 - 2; i <= shifts.Count / 2 + 2; i++)
+                for (int i = xs.Count / 2 - 2; i <= xs.Count / 2 + 2; i++)
                 {
                     sumX += xs[i];
                     sumY += ys[i];
@@ -572,12 +572,12 @@ namespace Common.SimpleImageProcessing
                 // left side
                 Img referenceSubImage = ImgGeometry.SubImage(referenceImage.Clone(), 0, referenceImage.height / 2 - minImgSize / 2, minImgSize, minImgSize);
                 Img newSubImage = ImgGeometry.SubImage(newImage.Clone(), 0, newImage.height / 2 - minImgSize / 2, minImgSize, minImgSize);
-                PointF leftShift = ImgFftCommon.PhaseCorrelation(referenceSubImage, newSubImage);
+                PointF leftShift = ImgFftw.PhaseCorrelationW(referenceSubImage, newSubImage);
 
                 // right side
                 Img referenceSubImage2 = ImgGeometry.SubImage(referenceImage.Clone(), referenceImage.width - minImgSize, referenceImage.height / 2 - minImgSize / 2, minImgSize, minImgSize);
                 Img newSubImage2 = ImgGeometry.SubImage(newImage.Clone(), newImage.width - minImgSize, newImage.height / 2 - minImgSize / 2, minImgSize, minImgSize);
-                PointF rightShift = ImgFftCommon.PhaseCorrelation(referenceSubImage2, newSubImage2);
+                PointF rightShift = ImgFftw.PhaseCorrelationW(referenceSubImage2, newSubImage2);
 
                 // compute the difference and comapre it to expected
                 double error = Math.Sqrt((leftShift.X - rightShift.X) * (leftShift.X - rightShift.X) + (leftShift.Y - rightShift.Y) * (leftShift.Y - rightShift.Y));
@@ -641,7 +641,7 @@ namespace Common.SimpleImageProcessing
                 // center
                 Img referenceSubImage = ImgGeometry.SubImage(referenceImage.Clone(), (referenceImage.width - minImgSize) / 2, (referenceImage.height - minImgSize) / 2, minImgSize, minImgSize);
                 Img newSubImage = ImgGeometry.SubImage(newImage.Clone(), (newImage.width - minImgSize) / 2, (newImage.height - minImgSize) / 2, minImgSize, minImgSize);
-                PointF shift = ImgFftCommon.PhaseCorrelation(referenceSubImage, newSubImage);
+                PointF shift = ImgFftw.PhaseCorrelationW(referenceSubImage, newSubImage);
                 result.ShiftInPixels = new PointF(shift.X, shift.Y);
 
                 result.Successfull = true;

@@ -293,10 +293,10 @@ namespace Common.SimpleImageProcessing
             Img kn = img.EmptyClone();
             ImgFftCommon.IfftShift(kn.DrawImage(new Pt(img.width / 2 - kernel.width / 2,
                                     img.height / 2 - kernel.height / 2), kernel));
-            ImgCplx KN = ImgFft.Fft(kn.Clone());
-            ImgCplx IM = ImgFft.Fft(img.Clone());
+            ImgCplx KN = ImgFftw.Fftw(kn.Clone());
+            ImgCplx IM = ImgFftw.Fftw(img.Clone());
             var KNxIM = ImgCplx.Mul(KN, IM);
-            var im = ImgFft.Ifft(KNxIM).Re;
+            var im = ImgFftw.Ifftw(KNxIM).Re;
             img.data = im.data;
             img.width = im.width;
             img.height = im.height;

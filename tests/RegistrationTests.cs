@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using Common.SimpleImageProcessing;
+using Fei.Imaging;
+using Xunit;
+
+public class RegistrationTests
+{
+    static readonly List<Strategy> strategies = new List<Strategy> { Strategy.SingleCenter, Strategy.FourCenter, Strategy.FiveCenter, Strategy.EightCenter, Strategy.Direct };
+
+    static void AssertShift(float x, float y, RegistrationInfo info)
+    {
+        Assert.True(info.Successfull, info.Message);
+        Assert.InRange(info.ShiftInPixels.X, x - 0.5, x + 0.5);
+        Assert.InRange(info.ShiftInPixels.Y, y - 0.5, y + 0.5);
+    }
+
+    [Theory]
+    [InlineData(Strategy.SingleCenter)]
+    [InlineData(Strategy.FourCenter)]
+    [InlineData(Strategy.FiveCenter)]
+    [InlineData(Strategy.EightCenter)]
+    [InlineData(Strategy.Direct)]
+    public void EachStrategyFindsTheShift(Strategy strategy)
+    {
+        TestImages.MovedPair(256, 6, -4, out var reference, out var moved);
+        var info = RegistrationX.Register(reference, moved, 2, strategy);
+        Assert.Equal(strategy, info.Strategy);
+        AssertShift(-6, 4, info);
+    }
+
+    [Fact]
+    public void RegisterConfirmsThePreferredStrategyByTheOthers()
+    {
+        TestImages.MovedPair(256, -7, 3, out var reference, out var moved);
+        var info = RegistrationX.Register(reference, moved, 0.5, 2, 1, Strategy.FourCenter, strategies, 2);
+        Assert.Equal(Strategy.FourCenter, info.Strategy);
+        AssertShift(7, -3, info);
+        Assert.Equal(0.5f * info.ShiftInPixels.X, info.ShiftInMeters.X);
+    }
+
+    [Fact]
+    public void RegisterRobustKeepsConfidentResults()
+    {
+        TestImages.MovedPair(256, 4, 5, out var reference, out var moved);
+        var info = RegistrationX.RegisterRobust(reference, moved, 1, 2, 1, Strategy.Direct, strategies, 2, 0.9f);
+        Assert.Equal(Strategy.Direct, info.Strategy);
+        AssertShift(-4, -5, info);
+        Assert.True(info.Confidence >= 0.9, info.ToString());
+    }
+
+    [Fact]
+    public void SingleCenterRegistersAdornedImages()
+    {
+        TestImages.MovedPair(128, 3, 2, out var reference, out var moved);
+        var info = ImageProcessing2.RegisterSingleCenter(new AdornedImage(TestImages.Rounded(reference).ConvertToRawImage()),
+            new AdornedImage(TestImages.Rounded(moved).ConvertToRawImage()), 2, 1);
+        AssertShift(-3, -2, info);
+    }
+}
