@@ -27,8 +27,8 @@ namespace Common.SimpleImageProcessing
             {
                 for (var x = 0; x < b.width; x++)
                 {
-                    var xRotated = (int)(cosTheta * (x - b.width / 2) + sinTheta * (b.height / 2 - y) + b.width / 2);
-                    var yRotated = (int)(b.height / 2 - (-sinTheta * (x - b.width / 2) + cosTheta * (b.height / 2 - y)));
+                    var xRotated = (int)Math.Round(cosTheta * (x - b.width / 2) + sinTheta * (b.height / 2 - y) + b.width / 2);
+                    var yRotated = (int)Math.Round(b.height / 2 - (-sinTheta * (x - b.width / 2) + cosTheta * (b.height / 2 - y)));
                     var data = default_color;
                     if (xRotated >= 0 && xRotated < b.width && yRotated >= 0 && yRotated < b.height)
                     {
