@@ -57,4 +57,23 @@ public class RegistrationTests
             new AdornedImage(TestImages.Rounded(moved).ConvertToRawImage()), 2, 1);
         AssertShift(-3, -2, info);
     }
+
+    [Fact]
+    public void RegistrationThatNoOtherStrategyConfirmsFails()
+    {
+        TestImages.MovedPair(256, 4, 5, out var reference, out var moved);
+        var info = RegistrationX.Register(reference, moved, 1, 2, 1, Strategy.FourCenter, new List<Strategy> { Strategy.FourCenter }, 2);
+        Assert.False(info.Successfull);
+        Assert.Equal(Strategy.None, info.Strategy);
+        Assert.StartsWith("RegisterMultiCenter", info.Message);
+    }
+
+    [Fact]
+    public void RegisterRejectsMissingAndMismatchedImagesAndUnknownStrategies()
+    {
+        var img = new Img(32, 32);
+        Assert.Throws<ArgumentNullException>(() => RegistrationX.Register(null, img, 2, Strategy.Direct));
+        Assert.Throws<Exception>(() => RegistrationX.Register(img, new Img(32, 16), 2, Strategy.Direct));
+        Assert.Throws<NotImplementedException>(() => RegistrationX.Register(img, img, 2, Strategy.None));
+    }
 }

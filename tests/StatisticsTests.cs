@@ -99,6 +99,16 @@ public class StatisticsTests
         Assert.Equal(0, countImage.data[71 * 256 + 5]);
         Assert.Equal(255, countImage.data[70 * 256 + 5]);
         Assert.Equal(255, countImage.data[100 * 256 + 50]);
+
+        var picture = Histogram.Create(img).MakeImage();
+        Assert.Equal(140, picture.height);
+        Assert.Equal(0, picture.data[0 * 256 + 100]);
+        Assert.Equal(0, picture.data[83 * 256 + 200]);
+        Assert.Equal(255, picture.data[82 * 256 + 200]);
+        Assert.Equal(255, picture.data[119 * 256 + 50]);
+        Assert.Equal(255, picture.data[120 * 256 + 50]);
+        Assert.Equal(50, picture.data[121 * 256 + 50]);
+        Assert.Equal(50, picture.data[139 * 256 + 50]);
     }
 
     [Fact]
