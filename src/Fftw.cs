@@ -172,8 +172,8 @@ namespace Common.SimpleImageProcessing
       var ccImg = ImgCplx.MakeFromTwoImagesNoCopy(re, im);
       peak = ImgFftCommon.FftShift(ccImg.Ifftw().Re);
       var shift = peak.LocalizeMaximum(); //Берём координаты точки с максимумом
-      shift.X -= peak.width / 2f;
-      shift.Y -= peak.height / 2f;
+      shift.X -= peak.width / 2;
+      shift.Y -= peak.height / 2;
       return shift;
     }
     public static ImgCplx Fftw(this ImgCplx imgCplx)

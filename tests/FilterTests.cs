@@ -32,6 +32,16 @@ public class FilterTests
         }
     }
 
+    [Fact]
+    public void VanvlietWithBoundaryConditionsKeepsAConstantImageAlongBothAxes()
+    {
+        foreach (char axis in new[] { 'x', 'y' })
+        {
+            var smoothed = new Img(20, 20, 1).Vanvliet(2, axis, true);
+            Assert.All(smoothed.data, v => Assert.Equal(1, v, 1e-3));
+        }
+    }
+
     static Img Step(bool alongX)
     {
         var img = new Img(16, 16);

@@ -45,4 +45,12 @@ public class FourierTests
         Assert.Equal(new PointF(-5, 3), reference.PhaseCorrelationShiftedW(moved, out var peak));
         Assert.Equal(new PointF(32 - 5, 32 + 3), peak.LocalizeMaximum());
     }
+
+    [Fact]
+    public void ShiftedPhaseCorrelationGivesWholePixelsOnOddSizes()
+    {
+        TestImages.MovedPair(45, 2, 3, out var reference, out var moved);
+        Assert.Equal(new PointF(-2, -3), reference.PhaseCorrelationW(moved));
+        Assert.Equal(new PointF(-2, -3), reference.PhaseCorrelationShiftedW(moved, out _));
+    }
 }

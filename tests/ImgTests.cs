@@ -69,4 +69,20 @@ public class ImgTests
         Assert.Equal(img.data, loaded16.data);
         File.Delete(file);
     }
+
+    [Fact]
+    public void SixteenBitPgmFilesLoadTwoBytesAPixel()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "ImgTests16.pgm");
+        var header = System.Text.Encoding.ASCII.GetBytes("P5\n2 1\n65535\n");
+        var bytes = new byte[header.Length + 4];
+        header.CopyTo(bytes, 0);
+        new byte[] { 1, 2, 3, 232 }.CopyTo(bytes, header.Length);
+        File.WriteAllBytes(file, bytes);
+
+        var loaded = ImgFormatExporter.LoadPGM(file);
+        Assert.Equal(Bitness.Gray16, loaded.Bits);
+        Assert.Equal(new float[] { 258, 1000 }, loaded.data);
+        File.Delete(file);
+    }
 }

@@ -74,7 +74,7 @@ namespace Common.SimpleImageProcessing
               {
                 for (int i = 1; i < borderWidth; i++)
                 {
-                  old[i] = 0;
+                  old[i] = (boundary_conditions == true) ? img.data[j * img.width + s] : 0;
                 }
                 for (int i = 0; i < w; i++)
                 {

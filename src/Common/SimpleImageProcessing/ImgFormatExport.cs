@@ -615,6 +615,8 @@ namespace Common.SimpleImageProcessing
             for (var i = 0; i < im.data.Length; i++)
             {
                 im.data[i] = all[positionNow];
+                if (max_value > 255)
+                    im.data[i] = im.data[i] * 256 + all[++positionNow];
                 positionNow++;
             }
 
