@@ -95,6 +95,8 @@ public class FilterTests
     {
         var img = TestImages.Rounded(TestImages.Texture(21, 16));
         Assert.Equal(img.Clone().Median(2).data, img.Clone().Median3(2).data);
+        Assert.Equal(img.Clone().Median(2).data, img.Clone().Median1(2).data);
+        Assert.Equal(img.Clone().Median(2).data, img.Clone().Median2(2).data);
     }
 
     [Fact]
@@ -123,6 +125,7 @@ public class FilterTests
         float variance = normalized.VarianceMean(out float mean);
         Assert.Equal(127.5, mean, 0.5);
         Assert.Equal(25.5, Math.Sqrt(variance), 0.5);
+        Assert.All(new Img(5, 5, 80).NormalizeContrastAndBrightness(50, 10).data, v => Assert.Equal(127.5f, v));
     }
 
     class FloatComparer : System.Collections.Generic.IEqualityComparer<float>

@@ -8,7 +8,7 @@ public class MetaDataTests
     public void IniTextRoundTrips()
     {
         Culture.Initialize();
-        var metadata = MetaData.CreateFromStringINI("; comment\nGlobal=1\n[Image]\nWidth=20\nScale = 0.5\n[Flags]\nDone=true\nName=sample\n");
+        var metadata = MetaData.CreateFromStringINI("; comment\nGlobal=1\n[Image]\nWidth=20\nScale = 0.5\n[Flags]\nDone=true\nName=sample\nRange=[0, 255]\n");
         Assert.Equal(new[] { "__globalsecion", "Image", "Flags" }, metadata.Sections.Keys);
         Assert.Equal(1, metadata.GetItemInt("__globalsecion", "Global"));
         Assert.Equal(20, metadata.GetItemInt("Image", "Width"));
@@ -16,11 +16,12 @@ public class MetaDataTests
         Assert.True(metadata.GetItemBool("Flags", "Done"));
         Assert.Equal("sample", metadata.GetItemString("Flags", "Name"));
         Assert.Equal("sample", metadata.GetItem("Flags", "Name"));
+        Assert.Equal("[0, 255]", metadata.GetItemString("Flags", "Range"));
 
         string nl = Environment.NewLine;
         string ini = metadata.SerializeToINI();
         Assert.Equal("[__globalsecion]" + nl + "Global=1" + nl + nl + "[Image]" + nl + "Width=20" + nl + "Scale=0.5" + nl + nl
-            + "[Flags]" + nl + "Done=true" + nl + "Name=sample" + nl + nl, ini);
+            + "[Flags]" + nl + "Done=true" + nl + "Name=sample" + nl + "Range=[0, 255]" + nl + nl, ini);
         Assert.Equal(ini, MetaData.CreateFromStringINI(ini).SerializeToINI());
         Assert.Empty(MetaData.CreateFromStringINI("").Sections);
     }
@@ -78,5 +79,13 @@ public class MetaDataTests
         Assert.Equal(0, i);
         Assert.Equal("", s);
         Assert.Null(o);
+
+        var section = metadata.Sections["A"];
+        section.SetItem("none", null);
+        Assert.False(section.TryGetItemDouble("missing", out d));
+        Assert.False(section.TryGetItemInt("missing", out i));
+        Assert.False(section.TryGetItemBool("missing", out b));
+        Assert.False(section.TryGetItemString("missing", out s));
+        Assert.False(section.TryGetItemString("none", out s));
     }
 }

@@ -36,7 +36,26 @@ public class RegistrationTests
         var info = RegistrationX.Register(reference, moved, 0.5, 2, 1, Strategy.FourCenter, strategies, 2);
         Assert.Equal(Strategy.FourCenter, info.Strategy);
         AssertShift(7, -3, info);
+        Assert.Equal(0, info.Error);
         Assert.Equal(0.5f * info.ShiftInPixels.X, info.ShiftInMeters.X);
+    }
+
+    [Fact]
+    public void FiveCenterCentresItsMiddleWindowOnLargerImages()
+    {
+        TestImages.MovedPair(400, 6, -4, out var reference, out var moved);
+        AssertShift(-6, 4, RegistrationX.Register(reference, moved, 2, Strategy.FiveCenter));
+    }
+
+    [Fact]
+    public void StretchingContrastKeepsTheRangeOfSixteenBitImages()
+    {
+        var img = TestImages.Rounded(TestImages.Texture(64, 64));
+        var deep = TestImages.Rounded(img * 256, Bitness.Gray16);
+        RegistrationX.ShiftOffsetStretchContrastInPlace(deep, 0.5f, 0.1f);
+        RegistrationX.ShiftOffsetStretchContrastInPlace(img, 0.5f, 0.1f);
+        for (int i = 0; i < img.data.Length; i++)
+            Assert.InRange(deep.data[i], 256 * img.data[i] - 256, 256 * img.data[i] + 256);
     }
 
     [Fact]

@@ -76,5 +76,7 @@ public class SparseTests
         Assert.Equal(0, alongX.data[10 * 60 + 0]);
         Assert.Equal(ramp.data[20 * 60 + 10], alongY.data[20 * 60 + 10], 3);
         Assert.Equal(0, alongY.data[0 * 60 + 10]);
+        Assert.Equal(alongX.data, samples.InterpolateSparse("X").data);
+        Assert.Equal(alongY.data, samples.InterpolateSparse("Y").data);
     }
 }

@@ -88,10 +88,10 @@ public class StatisticsTests
         var normalizedImage = ImgStatistics.CreateNormalizedHistogramImage(img.NormalizedHistogram256());
         Assert.Equal(256, normalizedImage.width);
         Assert.Equal(120, normalizedImage.height);
-        Assert.Equal(0, normalizedImage.data[64 * 256 + 100]);
-        Assert.Equal(255, normalizedImage.data[63 * 256 + 100]);
-        Assert.Equal(0, normalizedImage.data[98 * 256 + 5]);
-        Assert.Equal(255, normalizedImage.data[97 * 256 + 5]);
+        Assert.Equal(0, normalizedImage.data[19 * 256 + 100]);
+        Assert.Equal(255, normalizedImage.data[18 * 256 + 100]);
+        Assert.Equal(0, normalizedImage.data[72 * 256 + 5]);
+        Assert.Equal(255, normalizedImage.data[70 * 256 + 5]);
 
         var countImage = ImgStatistics.CreateHistogramImage(img.Histogram256(), 256, 120);
         Assert.Equal(0, countImage.data[19 * 256 + 100]);

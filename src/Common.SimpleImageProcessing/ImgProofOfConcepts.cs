@@ -147,7 +147,8 @@ namespace Common.SimpleImageProcessing
 			//------------- init -----------------
 			FillHistograms(img, hist, 0, r); // fill column histograms from rows 0 to r
 			MakeHistogramUnion(H, hist, 0, r-1);// make union from 0 to r -1, exclude x = r
-			SubHistPoint(img, hist, r, r, r);   // subtract one point x = r, y = r
+			for(int x = r; x < img.width; x++)
+				SubHistPoint(img, hist, x, x, r);   // subtract the points y = r of x >= r, added as each column enters
 			//------------------------------------
 			
 			for(int y = 0; y < img.height; y++)
@@ -160,6 +161,19 @@ namespace Common.SimpleImageProcessing
 				
 				if(dir == 1) {pp0 = 0; pp1 = pp0 + r; pp2 = pp0 - r - 1;}
 				else 		 {pp0 = img.width-1; pp1 = img.width-1-r; pp2 = img.width-1+r+1;}
+				
+				if(y > 0)
+				{
+					// move the columns of the window beside pp1 one row down, and rebuild H from them
+					int x_start = (dir == 1) ? 0 : img.width - r;
+					for(int x = x_start; x < x_start + r; x++)
+					{
+						SubHistPoint(img, hist, x, x, y-r-1);
+						AddHistPoint(img, hist, x, x, y+r);
+					}
+					Array.Clear(H, 0, H.Length);
+					MakeHistogramUnion(H, hist, x_start, x_start + r - 1);
+				}
 				
 				for(int p = 0; p < img.width; p++)
 				{
@@ -281,7 +295,7 @@ namespace Common.SimpleImageProcessing
 			
 			imgout.data[0*imgout.width + 0] = HistogramMedian(histogram);
 			
-			int ystart = -r - 1;
+			int ystart = -r;
 			int yend = r;
 			
 			int yyy = 0;
@@ -309,7 +323,7 @@ namespace Common.SimpleImageProcessing
 				}
 				
 				{
-					while(x <= img.width - 1 - r - 1)
+					while(x <= img.width - 1 - r)
 					{
 						Updatecol(img, histogram, ptr2, ymin, ymax, +1);
 						Updatecol(img, histogram, x_minus_1+1, ymin, ymax, -1);
@@ -334,12 +348,12 @@ namespace Common.SimpleImageProcessing
 				if(ystart >= 0)
 				{
 					Updaterow(img, histogram, ystart, img.width-1 - r, img.width-1, -1); // go to top
-					ystart++;
 				}
-				if(yend < img.height)
+				ystart++;
+				if(yend < img.height-1)
 				{
-					Updaterow(img, histogram, yend, img.width-1 - r, img.width-1, +1); // go to bottom
 					yend++;
+					Updaterow(img, histogram, yend, img.width-1 - r, img.width-1, +1); // go to bottom
 				}
 				
 				yyy++;
@@ -356,9 +370,9 @@ namespace Common.SimpleImageProcessing
 				int ptr1 = img.width-2;
 				
 				{
-					while(ptr1 > img.width-1 - r)
+					while(ptr1 >= img.width-1 - r)
 					{
-						Updatecol(img, histogram, x_minus_1+1, ymin, ymax, +1);
+						Updatecol(img, histogram, x_minus_1, ymin, ymax, +1);
 						imgout.data[yyy*imgout.width + ptr1]=HistogramMedian(histogram);
 						ptr1--;
 						x_minus_1--;
@@ -366,10 +380,10 @@ namespace Common.SimpleImageProcessing
 				}
 				
 				{
-					while(ptr1 > r)
+					while(ptr1 >= r)
 					{
-						Updatecol(img, histogram, ptr2, ymin, ymax, -1);
-						Updatecol(img, histogram, x_minus_1+1, ymin, ymax, +1);
+						Updatecol(img, histogram, ptr2-1, ymin, ymax, -1);
+						Updatecol(img, histogram, x_minus_1, ymin, ymax, +1);
 						imgout.data[yyy*imgout.width + ptr1] = HistogramMedian(histogram);
 						ptr1--;
 						x_minus_1--;
@@ -381,7 +395,7 @@ namespace Common.SimpleImageProcessing
 				{
 					while(ptr1 >= 0)
 					{
-						Updatecol(img, histogram, ptr2, ymin, ymax, -1);
+						Updatecol(img, histogram, ptr2-1, ymin, ymax, -1);
 						imgout.data[yyy*imgout.width + ptr1] = HistogramMedian(histogram);
 						ptr1--;
 						ptr2--;
@@ -389,8 +403,9 @@ namespace Common.SimpleImageProcessing
 				}
 
 				// update histogram
-				if(ystart >= 0) {Updaterow(img, histogram, ystart, 0, r, -1); ystart++;}  // go to top
-				if(yend < img.height) {Updaterow(img, histogram, yend, 0, r, +1); yend++;}	// go to bottom
+				if(ystart >= 0) {Updaterow(img, histogram, ystart, 0, r, -1);}  // go to top
+				ystart++;
+				if(yend < img.height-1) {yend++; Updaterow(img, histogram, yend, 0, r, +1);}	// go to bottom
 
 				//-----------------------------------
 				yyy++;

@@ -20,7 +20,7 @@ namespace Common.SimpleImageProcessing
 			{
 				// 1D- interpolation
 				
-				return ImgInterpolate.InterpolateSparseLinear(img.Clone(), "XY");
+				return ImgInterpolate.InterpolateSparseLinear(img.Clone(), m);
 			}
 			
 			// more complex 2D interpolation

@@ -217,7 +217,7 @@ namespace Common.SimpleImageProcessing
                         continue;
 
                     //section
-                    var reg = new Regex(@"\[(.*)\]");
+                    var reg = new Regex(@"^\[(.*)\]$");
                     var match = reg.Match(line);
                     if (match.Success)
                     {

@@ -433,7 +433,7 @@ namespace Common.SimpleImageProcessing
                     ImageArea.CreateX1Y1WidthHeight((referenceImage.width - offset - windowSize), offset, windowSize, windowSize),
                     ImageArea.CreateX1Y1WidthHeight(offset, referenceImage.height - offset - windowSize, windowSize, windowSize),
                     ImageArea.CreateX1Y1WidthHeight((referenceImage.width - offset - windowSize), referenceImage.height - offset - windowSize, windowSize, windowSize),
-                    ImageArea.CreateX1Y1WidthHeight((referenceImage.width/2), referenceImage.height/2, windowSize, windowSize),
+                    ImageArea.CreateX1Y1WidthHeight((referenceImage.width - windowSize)/2, (referenceImage.height - windowSize)/2, windowSize, windowSize),
                 };
 
                 List<List<Peak<float>>> shifts = new List<List<Peak<float>>>();
@@ -481,7 +481,7 @@ namespace Common.SimpleImageProcessing
 
             int count = shifts.Count;
             // mean value
-            return new PointF((xs[count / 2] + xs[count / 2 + 1]) / 2, (ys[count / 2] + ys[count / 2 + 1]) / 2);
+            return new PointF((xs[(count - 1) / 2] + xs[count / 2]) / 2, (ys[(count - 1) / 2] + ys[count / 2]) / 2);
         }
 
         private static double ComputeDistance(PointF p1, PointF p2)
@@ -714,7 +714,7 @@ namespace Common.SimpleImageProcessing
 
                 for (int i = 0; i < image.data.Length; i++)
                 {
-                    image.data[i] = (float)Math.Max(0, Math.Min(255, Math.Round(offset + (image.data[i] - peakDelta - offset) * stretch)));
+                    image.data[i] = (float)Math.Max(0, Math.Min(65535, Math.Round(offset + (image.data[i] - peakDelta - offset) * stretch)));
                 }
             }
         }

@@ -54,7 +54,6 @@ namespace Common.SimpleImageProcessing
                     IntPtr ret = ra.Ptr(0);
                     retSource = BitmapSource.Create(imageWidth, imageHeight, DPI, DPI, System.Windows.Media.PixelFormats.Gray8, null, ret, stride, imageWidth * BYTES_PB);
                 }
-                img.Image.GetReadAccess<byte>();
             }
 
             if (bits == 16)
@@ -64,7 +63,6 @@ namespace Common.SimpleImageProcessing
                     IntPtr ret = ra.Ptr(0);
                     retSource = BitmapSource.Create(imageWidth, imageHeight, DPI, DPI, System.Windows.Media.PixelFormats.Gray16, null, ret, stride, imageWidth * BYTES_PB);
                 }
-                img.Image.GetReadAccess<ushort>();
             }
 
             return retSource;
@@ -121,6 +119,7 @@ namespace Common.SimpleImageProcessing
                 if (encoder != null)
                 {
                     string tempFile = Path.GetTempFileName();
+                    bool saved = true;
                     using (Stream stream = new FileStream(tempFile, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         try
@@ -131,12 +130,19 @@ namespace Common.SimpleImageProcessing
                         {
                             ImageProcessingInternalLogging.Error(string.Format("Unable to save image using windows encoders: {0}", filename));
                             ImageProcessingInternalLogging.Error(ex.ToString());
+                            saved = false;
                         }
 
                         if (ext == ".TIF" || ext == ".TIFF")
                         {
                             GC.WaitForPendingFinalizers();
                         }
+                    }
+
+                    if (!saved)
+                    {
+                        File.Delete(tempFile);
+                        return false;
                     }
 
                     if (File.Exists(filename))

@@ -692,7 +692,7 @@ namespace Common.SimpleImageProcessing
                 if (i == 0 || val > hist_max)
                     hist_max = val;
             }
-            double scale_factor = 110.0;
+            double scale_factor = 100.0 / ((double)hist_max*5.0/6.0);
             for (var i = 0; i < 256; i++)
             {
                 var hight = scale_factor * histNormalized256[i];

@@ -77,6 +77,11 @@ namespace Common.SimpleImageProcessing
         /// </summary>
         public bool TryGetItemDouble(string name,out double result)
         {
+            if (!ContainsItem(name) || values[name] == null)
+            {
+                result = 0;
+                return false;
+            }
             object val = values[name];
             if (MetaData.IsNumericType(val.GetType()))
             {
@@ -90,6 +95,11 @@ namespace Common.SimpleImageProcessing
         /// </summary>
         public bool TryGetItemInt(string name, out int result)
         {
+            if (!ContainsItem(name) || values[name] == null)
+            {
+                result = 0;
+                return false;
+            }
             object val = values[name];
             if (MetaData.IsNumericType(val.GetType()))
             {
@@ -102,6 +112,11 @@ namespace Common.SimpleImageProcessing
 
         public bool TryGetItemString(string name, out string result)
         {
+            if (!ContainsItem(name) || values[name] == null)
+            {
+                result = "";
+                return false;
+            }
             object val = values[name];          
                 result = val.ToString();
                 return true;           
@@ -111,6 +126,11 @@ namespace Common.SimpleImageProcessing
         /// </summary>
         public bool TryGetItemBool(string name, out bool result)
         {
+            if (!ContainsItem(name) || values[name] == null)
+            {
+                result = false;
+                return false;
+            }
             object val = values[name];
             if (Type.GetTypeCode(val.GetType()) == TypeCode.Boolean)
             {
