@@ -298,7 +298,7 @@ namespace Common.SimpleImageProcessing
 			int ystart = -r;
 			int yend = r;
 			
-			int yyy = 0;
+			int row = 0;
 			
 			while(true)
 			{
@@ -316,7 +316,7 @@ namespace Common.SimpleImageProcessing
 					while(x <= r)
 					{
 						Updatecol(img, histogram, ptr2, ymin, ymax, +1);
-						imgout.data[(yyy)*imgout.width + x] = HistogramMedian(histogram);
+						imgout.data[row*imgout.width + x] = HistogramMedian(histogram);
 						ptr2++;
 						x++;
 					}
@@ -327,7 +327,7 @@ namespace Common.SimpleImageProcessing
 					{
 						Updatecol(img, histogram, ptr2, ymin, ymax, +1);
 						Updatecol(img, histogram, x_minus_1+1, ymin, ymax, -1);
-						imgout.data[yyy*imgout.width + x] = HistogramMedian(histogram);
+						imgout.data[row*imgout.width + x] = HistogramMedian(histogram);
 						ptr2++;
 						x++;
 						x_minus_1++;
@@ -338,7 +338,7 @@ namespace Common.SimpleImageProcessing
 					while(x < img.width)
 					{
 						Updatecol(img, histogram, x_minus_1+1, ymin, ymax, -1);
-						imgout.data[yyy*imgout.width + x] = HistogramMedian(histogram);
+						imgout.data[row*imgout.width + x] = HistogramMedian(histogram);
 						x++;
 						x_minus_1++;
 					}
@@ -356,15 +356,15 @@ namespace Common.SimpleImageProcessing
 					Updaterow(img, histogram, yend, img.width-1 - r, img.width-1, +1); // go to bottom
 				}
 				
-				yyy++;
-				if(yyy >= img.height) break;
+				row++;
+				if(row >= img.height) break;
 				
 				//--------------------------------------------------
 				
 				ymin = Math.Max(0, ystart); 				// start of update column 
 				ymax = Math.Min(img.height-1, yend);  	// end of update column
 				
-				imgout.data[yyy*imgout.width + (img.width-1)] = HistogramMedian(histogram);
+				imgout.data[row*imgout.width + (img.width-1)] = HistogramMedian(histogram);
 				
 				// move histogram y-1 by x (Left ward) from [w-2] to [k-1]
 				int ptr1 = img.width-2;
@@ -373,7 +373,7 @@ namespace Common.SimpleImageProcessing
 					while(ptr1 >= img.width-1 - r)
 					{
 						Updatecol(img, histogram, x_minus_1, ymin, ymax, +1);
-						imgout.data[yyy*imgout.width + ptr1]=HistogramMedian(histogram);
+						imgout.data[row*imgout.width + ptr1]=HistogramMedian(histogram);
 						ptr1--;
 						x_minus_1--;
 					}
@@ -384,7 +384,7 @@ namespace Common.SimpleImageProcessing
 					{
 						Updatecol(img, histogram, ptr2-1, ymin, ymax, -1);
 						Updatecol(img, histogram, x_minus_1, ymin, ymax, +1);
-						imgout.data[yyy*imgout.width + ptr1] = HistogramMedian(histogram);
+						imgout.data[row*imgout.width + ptr1] = HistogramMedian(histogram);
 						ptr1--;
 						x_minus_1--;
 						ptr2--;
@@ -396,7 +396,7 @@ namespace Common.SimpleImageProcessing
 					while(ptr1 >= 0)
 					{
 						Updatecol(img, histogram, ptr2-1, ymin, ymax, -1);
-						imgout.data[yyy*imgout.width + ptr1] = HistogramMedian(histogram);
+						imgout.data[row*imgout.width + ptr1] = HistogramMedian(histogram);
 						ptr1--;
 						ptr2--;
 					}
@@ -408,10 +408,10 @@ namespace Common.SimpleImageProcessing
 				if(yend < img.height-1) {yend++; Updaterow(img, histogram, yend, 0, r, +1);}	// go to bottom
 
 				//-----------------------------------
-				yyy++;
-				if(yyy >= img.height) break;
+				row++;
+				if(row >= img.height) break;
 				
-				imgout.data[yyy*imgout.width + 0] = HistogramMedian(histogram);
+				imgout.data[row*imgout.width + 0] = HistogramMedian(histogram);
 			}
 			
 			img.data = imgout.data;

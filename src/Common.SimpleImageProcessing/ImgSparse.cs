@@ -84,23 +84,23 @@ namespace Common.SimpleImageProcessing
 
 			Img noise = new Img(next.width, next.height, 0, Bitness.Gray8);
 			
-			for(int yyy = 0; yyy < noise.data.Length; yyy++)
+			for(int i = 0; i < noise.data.Length; i++)
 			{
 				float rnd = MakeRandomFromRange(r, threshold_for_dithering - 3, threshold_for_dithering + 3);
 				float val = Clamp(rnd, 0, 255);
-				noise.data[yyy] = val;
+				noise.data[i] = val;
 			}
 			
 			Img binary = ImgFilter.Floyd(noise.Clone(), 0, 255, 128);
 			Img centersSparsed = next.EmptyClone();
 			
-			for(int yyy = 0; yyy < binary.data.Length; yyy++)
+			for(int i = 0; i < binary.data.Length; i++)
 			{
-				if(binary.data[yyy] == 255)
+				if(binary.data[i] == 255)
 				{
-					float valu = next.data[yyy];
+					float valu = next.data[i];
 					if(valu == 0) valu = 1;
-					centersSparsed.data[yyy] = valu;
+					centersSparsed.data[i] = valu;
 				}
 			}
 			

@@ -17,11 +17,11 @@ namespace Common.SimpleImageProcessing
 		public static Img NormalizeContrastAndBrightness(this Img img, float ex = 50.0f, float sx = 16.6f)
 		{
 			var imgSrc = img;
-			float doubleDispersia = (float)Math.Sqrt(ImgStatistics.VarianceMean(imgSrc, out float ez)); //Вычисляем СКО и среднее значение
-			if (doubleDispersia == 0) doubleDispersia = 1; // однородное изображение: все пиксели станут целевой яркостью
+			float standardDeviation = (float)Math.Sqrt(ImgStatistics.VarianceMean(imgSrc, out float ez)); //Вычисляем СКО и среднее значение
+			if (standardDeviation == 0) standardDeviation = 1; // однородное изображение: все пиксели станут целевой яркостью
 			float b = (float)(ex * ImgStatistics.CalculateIntegerMaxColor(imgSrc) / 100.0); //Переводим в яркость
 			float d = (float)(sx * ImgStatistics.CalculateIntegerMaxColor(imgSrc) / 100.0); //Переводим в яркость
-			var imgRes = ImgMath.ClampValues(ImgMath.ScaleAndAddValue(imgSrc, d / doubleDispersia, -ez * d / doubleDispersia + b), 0, ImgStatistics.CalculateIntegerMaxColor(imgSrc));
+			var imgRes = ImgMath.ClampValues(ImgMath.ScaleAndAddValue(imgSrc, d / standardDeviation, -ez * d / standardDeviation + b), 0, ImgStatistics.CalculateIntegerMaxColor(imgSrc));
 			return img;
 		}
 	}

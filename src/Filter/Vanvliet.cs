@@ -25,13 +25,13 @@ namespace Common.SimpleImageProcessing
       float sig;
       if (sigma < 0)
       {
-        int const1 = 0;
+        int size = 0;
         switch (axis)
         {
-          case 'x': const1 = img.width; break;
-          case 'y': const1 = img.height; break;
+          case 'x': size = img.width; break;
+          case 'y': size = img.height; break;
         }
-        sig = -sigma * const1 / 100.0f;
+        sig = -sigma * size / 100.0f;
       }
       else
       {

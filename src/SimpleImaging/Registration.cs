@@ -733,13 +733,13 @@ namespace Common.SimpleImageProcessing
                 Img newImageAdjusted = newImageSub.Clone();
 
                 var newImagePlus = new ImagePlus(newImage.ToArtImage());
-                var refImagePlus = new ImagePlus(newImageAdjusted.ToArtImage());
-                var endImagePlus = new ImagePlus(referenceImageAdjusted.ToArtImage());
+                var sourceImagePlus = new ImagePlus(newImageAdjusted.ToArtImage());
+                var targetImagePlus = new ImagePlus(referenceImageAdjusted.ToArtImage());
 
                 // TurboReg computes the aligning transformation between the two images
                 TurboReg turboReg = new TurboReg();
 
-                turboReg.GetAligningTransformation(refImagePlus, endImagePlus, registrationMethod, 0, 0);
+                turboReg.GetAligningTransformation(sourceImagePlus, targetImagePlus, registrationMethod, 0, 0);
 
                 // The first two entries in the matrix are the X and Y translation between the source image and the target image.
                 double dx = turboReg.TransformationMatrix[0, 0];

@@ -24,16 +24,16 @@ namespace Common.SimpleImageProcessing
             for (var q = 0; q < t; q++)
             {
                 var tTheta = (float)ImgMath.Deg2Rad(q * angRes);
-                var costt = (float)Math.Sin(tTheta);
-                var sintt = (float)Math.Cos(tTheta);
-                for (var x = 0; x < img.height; x++)//y
-                    for (var y = 0; y < img.width; y++)//x
+                var sinTheta = (float)Math.Sin(tTheta);
+                var cosTheta = (float)Math.Cos(tTheta);
+                for (var y = 0; y < img.height; y++)
+                    for (var x = 0; x < img.width; x++)
                     {
-                        var xx = y - (img.width / 2.0f);
-                        var yy = x - (img.height / 2.0f);
-                        double e = (xx * sintt) + (yy * costt);
+                        var xx = x - (img.width / 2.0f);
+                        var yy = y - (img.height / 2.0f);
+                        double e = (xx * cosTheta) + (yy * sinTheta);
                         var j = (int)(e + height);
-                        v.data[j * v.width + q] += img.data[x * img.width + y];
+                        v.data[j * v.width + q] += img.data[y * img.width + x];
                     }
             }
             img.data = v.data;

@@ -39,7 +39,7 @@ namespace Common.SimpleImageProcessing
                 BYTES_PB = 2;
             }
 
-            int stride = imageWidth * imageHeight * BYTES_PB;
+            int bufferSize = imageWidth * imageHeight * BYTES_PB;
 
             double DPI = 96;
 
@@ -52,7 +52,7 @@ namespace Common.SimpleImageProcessing
                 using (ReadAccessor<byte> ra = img.Image.GetReadAccess<byte>())
                 {
                     IntPtr ret = ra.Ptr(0);
-                    retSource = BitmapSource.Create(imageWidth, imageHeight, DPI, DPI, System.Windows.Media.PixelFormats.Gray8, null, ret, stride, imageWidth * BYTES_PB);
+                    retSource = BitmapSource.Create(imageWidth, imageHeight, DPI, DPI, System.Windows.Media.PixelFormats.Gray8, null, ret, bufferSize, imageWidth * BYTES_PB);
                 }
             }
 
@@ -61,7 +61,7 @@ namespace Common.SimpleImageProcessing
                 using (ReadAccessor<ushort> ra = img.Image.GetReadAccess<ushort>())
                 {
                     IntPtr ret = ra.Ptr(0);
-                    retSource = BitmapSource.Create(imageWidth, imageHeight, DPI, DPI, System.Windows.Media.PixelFormats.Gray16, null, ret, stride, imageWidth * BYTES_PB);
+                    retSource = BitmapSource.Create(imageWidth, imageHeight, DPI, DPI, System.Windows.Media.PixelFormats.Gray16, null, ret, bufferSize, imageWidth * BYTES_PB);
                 }
             }
 
@@ -252,12 +252,12 @@ namespace Common.SimpleImageProcessing
                         else if (ext == ".PNG")
                         {
                             string serialquery = "/Text/Description";
-                            string serialexception = "";
-                            TryGetStringDataFromBitmapMetadata(metadata, serialquery, out serialexception); //["AsE_ContextAsString::AsE_SerialName FEIMETADATASEPARATOR AsE_SerializedMetadata"]
+                            string description = "";
+                            TryGetStringDataFromBitmapMetadata(metadata, serialquery, out description); //["AsE_ContextAsString::AsE_SerialName FEIMETADATASEPARATOR AsE_SerializedMetadata"]
 
-                            if (serialexception != "")
+                            if (description != "")
                             {
-                                var split = serialexception.Split(new[] { "FEIMETADATASEPARATOR" }, StringSplitOptions.None);
+                                var split = description.Split(new[] { "FEIMETADATASEPARATOR" }, StringSplitOptions.None);
                                 if (split.Length >= 1) contextAsString = split[0];
                                 if (split.Length >= 2) metadataAsString = split[1];
                             }
@@ -286,8 +286,8 @@ namespace Common.SimpleImageProcessing
                 try
                 {
                     //get metadata                
-                    var temparr = mdata.GetQuery(query);
-                    data = temparr as string;
+                    var querydata = mdata.GetQuery(query);
+                    data = querydata as string;
 
                     retval = true;
                 }

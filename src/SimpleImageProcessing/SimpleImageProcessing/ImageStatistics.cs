@@ -159,9 +159,9 @@ namespace Common.SimpleImageProcessing
             float max = img.CalculateIntegerMaxColor();           
 
             float vx =img.VarianceMean(out float mean_x);
-            float var_x = mean_x * mean_x;
+            float mean_x_sq = mean_x * mean_x;
             float vy = other.VarianceMean(out float mean_y);
-            float var_y = mean_y * mean_y;
+            float mean_y_sq = mean_y * mean_y;
                   
             Img imgx = img.Clone();
             ImgMath.ScaleAndAddValue(imgx, 1.0f, -mean_x);
@@ -174,7 +174,7 @@ namespace Common.SimpleImageProcessing
             float c2 = (float)Math.Pow(k2 * max, 2);
 
             // (2*µx*µy+c1)(2*σxy+c2) / (µx^2 + µy^2 +c1)(σx^2 + σy^2 +c2)
-            float i1 = 1.0f / (var_x + var_y + c1);
+            float i1 = 1.0f / (mean_x_sq + mean_y_sq + c1);
             float i2 = 1.0f / (vx + vy + c2);
             float is1 = (2 * mean_x * mean_y + c1) * (2 * sxy + c2) * i1 * i2;
             float is2 = (1 + is1) / 2;            
