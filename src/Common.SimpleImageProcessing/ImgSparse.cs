@@ -47,22 +47,20 @@ namespace Common.SimpleImageProcessing
 
 		public static Img SparseRandom(this Img img, double ProcentualCoverage = 20)
 		{
-			Img next = img;
-			
-			Img allcenter = next.EmptyClone();
+			Img allcenter = img.EmptyClone();
 			Random r = new Random();
 
 			double pointsPROC = ((double)ProcentualCoverage)/100;
 			
-			for(int y = 0; y < next.height; y++)
+			for(int y = 0; y < img.height; y++)
 			{
-				for(int x = 0; x < next.width; x++)
+				for(int x = 0; x < img.width; x++)
 				{
 					double rnd = r.NextDouble(); // 0..1
 					
 					if(rnd < pointsPROC)
 					{
-						float valu = next.data[y*next.width + x];
+						float valu = img.data[y*img.width + x];
 						if(valu == 0) valu = 1;
 						allcenter.data[y*allcenter.width + x] = valu;
 					}
@@ -77,12 +75,11 @@ namespace Common.SimpleImageProcessing
 
 		public static Img SparseFloyd(this Img img, double coveragePROC = 20)
 		{
-			Img next = img;
 			Random r = new Random();
 
 			float threshold_for_dithering = (float) ((255d*coveragePROC)/100);
 
-			Img noise = new Img(next.width, next.height, 0, Bitness.Gray8);
+			Img noise = new Img(img.width, img.height, 0, Bitness.Gray8);
 			
 			for(int i = 0; i < noise.data.Length; i++)
 			{
@@ -92,13 +89,13 @@ namespace Common.SimpleImageProcessing
 			}
 			
 			Img binary = ImgFilter.Floyd(noise.Clone(), 0, 255, 128);
-			Img centersSparsed = next.EmptyClone();
+			Img centersSparsed = img.EmptyClone();
 			
 			for(int i = 0; i < binary.data.Length; i++)
 			{
 				if(binary.data[i] == 255)
 				{
-					float valu = next.data[i];
+					float valu = img.data[i];
 					if(valu == 0) valu = 1;
 					centersSparsed.data[i] = valu;
 				}
@@ -112,8 +109,6 @@ namespace Common.SimpleImageProcessing
 
 		public static Img SparseTriangular(this Img img, double coveragePROC = 20)
 		{
-			Img next = img;
-			
 			// (pi*r*r)/(2*r*r*sqrt(3)/2) - coverage
 			//69.7668%, R=sqrt(2/sqrt(3)*(100/69.7668)), d=sqrt(3/(2*sqrt(3))*(100/69.7668))
 			//75%...........R=sqrt(2/sqrt(3)*(100/75)),........d=sqrt(3/(2*sqrt(3))*(100/75))
@@ -124,14 +119,14 @@ namespace Common.SimpleImageProcessing
 			double r = Math.Sqrt(3.0/(2*Math.Sqrt(3.0))*(100.0/coveragePROC));
 			
 			int iStartHorSep = 0;
-			Img allcenter = next.EmptyClone();
-			for(double fy = 0; fy < next.height; fy += r)
+			Img allcenter = img.EmptyClone();
+			for(double fy = 0; fy < img.height; fy += r)
 			{
 				int Y = (int)fy;
-				for(double fx = (iStartHorSep % 2)*d/2; fx < next.width; fx += d)
+				for(double fx = (iStartHorSep % 2)*d/2; fx < img.width; fx += d)
 				{
 					int X = (int)fx;
-					allcenter.data[Y*allcenter.width + X] = next.data[Y*next.width + X];
+					allcenter.data[Y*allcenter.width + X] = img.data[Y*img.width + X];
 				}
 				iStartHorSep++;
 			}

@@ -16,12 +16,11 @@ namespace Common.SimpleImageProcessing
 		/// <returns>Обработанное изображение</returns>
 		public static Img NormalizeContrastAndBrightness(this Img img, float ex = 50.0f, float sx = 16.6f)
 		{
-			var imgSrc = img;
-			float standardDeviation = (float)Math.Sqrt(ImgStatistics.VarianceMean(imgSrc, out float ez)); //Вычисляем СКО и среднее значение
+			float standardDeviation = (float)Math.Sqrt(ImgStatistics.VarianceMean(img, out float ez)); //Вычисляем СКО и среднее значение
 			if (standardDeviation == 0) standardDeviation = 1; // однородное изображение: все пиксели станут целевой яркостью
-			float b = (float)(ex * ImgStatistics.CalculateIntegerMaxColor(imgSrc) / 100.0); //Переводим в яркость
-			float d = (float)(sx * ImgStatistics.CalculateIntegerMaxColor(imgSrc) / 100.0); //Переводим в яркость
-			var imgRes = ImgMath.ClampValues(ImgMath.ScaleAndAddValue(imgSrc, d / standardDeviation, -ez * d / standardDeviation + b), 0, ImgStatistics.CalculateIntegerMaxColor(imgSrc));
+			float b = (float)(ex * ImgStatistics.CalculateIntegerMaxColor(img) / 100.0); //Переводим в яркость
+			float d = (float)(sx * ImgStatistics.CalculateIntegerMaxColor(img) / 100.0); //Переводим в яркость
+			ImgMath.ClampValues(ImgMath.ScaleAndAddValue(img, d / standardDeviation, -ez * d / standardDeviation + b), 0, ImgStatistics.CalculateIntegerMaxColor(img));
 			return img;
 		}
 	}

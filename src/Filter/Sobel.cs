@@ -23,7 +23,7 @@ namespace Common.SimpleImageProcessing
       {
         for (int i = 0; i < width; i++)
         {
-          grad_dir.data[j * grad_dir.width + i] = (float)Math.Atan2((double)grad_gy.data[j * grad_gy.width + i], grad_gx.data[j * grad_gx.width + i]);
+          grad_dir.data[j * grad_dir.width + i] = (float)Math.Atan2(grad_gy.data[j * grad_gy.width + i], grad_gx.data[j * grad_gx.width + i]);
         }
       }
       img.data = grad_dir.data; img.width = grad_dir.width; img.height = grad_dir.height;
@@ -48,7 +48,7 @@ namespace Common.SimpleImageProcessing
       {
         for (int i = 0; i < width; i++)
         {
-          grad_dir.data[j * grad_dir.width + i] = (float)Math.Atan2((double)grad_gy.data[j * grad_gy.width + i], grad_gx.data[j * grad_gx.width + i]);
+          grad_dir.data[j * grad_dir.width + i] = (float)Math.Atan2(grad_gy.data[j * grad_gy.width + i], grad_gx.data[j * grad_gx.width + i]);
         }
       }
       directions = grad_dir;

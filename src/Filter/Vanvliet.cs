@@ -37,8 +37,7 @@ namespace Common.SimpleImageProcessing
       {
         sig = sigma;
       }
-      float m_Sigma = sig;
-			float q = (m_Sigma < 0.1f) ? 0.1f : m_Sigma;
+			float q = (sig < 0.1f) ? 0.1f : sig;
 
 			float q0 = (float)((q < 2.5f) ? 3.97156 - 4.14554 * Math.Sqrt(1.0 - 0.2689 * q) :
 												0.98711 * q - 0.9633);
@@ -47,8 +46,7 @@ namespace Common.SimpleImageProcessing
       float b1 = 2.44413f * q0 + 2.85619f * q02 + 1.26661f * q02 * q0;
       float b2 = -1.4281f * q02 - 1.26661f * q02 * q0;
       float b3 = 0.4222205f * q02 * q0;
-      float n = 1.0f - (b1+b2+b3)/b0;
-      float n0 = n;
+      float n0 = 1.0f - (b1+b2+b3)/b0;
       float n1 = b1/b0;
       float n2 = b2/b0;
       float n3 = b3/b0;
@@ -74,16 +72,16 @@ namespace Common.SimpleImageProcessing
               {
                 for (int i = 1; i < borderWidth; i++)
                 {
-                  old[i] = (boundary_conditions == true) ? img.data[j * img.width + s] : 0;
+                  old[i] = boundary_conditions ? img.data[j * img.width + s] : 0;
                 }
                 for (int i = 0; i < w; i++)
                 {
-                  old[0] = (float)img.data[j * img.width + s] * n0;
+                  old[0] = img.data[j * img.width + s] * n0;
                   for (int col = 1; col < borderWidth; col++)
                   {
                     old[0] += old[col] * coefs[col];
                   }
-                  img.data[j * img.width + s] = (float)old[0];
+                  img.data[j * img.width + s] = old[0];
                   if (iter == 0) s += e;
                   else s -= e;
                   for (int col = borderWidth - 1; col > 0; col--)
@@ -109,17 +107,17 @@ namespace Common.SimpleImageProcessing
               {
                 for (int i = 1; i < borderWidth; i++)
                 {
-                  old[i] = (boundary_conditions == true) ? img.data[s * img.width + j] : 0;
+                  old[i] = boundary_conditions ? img.data[s * img.width + j] : 0;
                 }
                 for (int i = 0; i < w; i++)
                 {
-                  old[0] = (float)img.data[s * img.width + j] * n0;
+                  old[0] = img.data[s * img.width + j] * n0;
                   for (int col = 1; col < borderWidth; col++)
                   {
                     old[0] += old[col] * coefs[col];
                   }
 
-                  img.data[s * img.width + j] = (float)old[0];
+                  img.data[s * img.width + j] = old[0];
                   if (iter == 0) s += e;
                   else s -= e;
                   for (int col = borderWidth - 1; col > 0; col--)

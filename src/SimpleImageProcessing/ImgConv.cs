@@ -224,8 +224,7 @@ namespace Common.SimpleImageProcessing
                         var pin = (byte*)hin.Ptr(0);
                         for (int k = 0; k < result.data.Length; k++)
                         {
-                            byte x1 = *pin;
-                            result.data[k] = x1 / scaleOfColor;
+                            result.data[k] = *pin / scaleOfColor;
                             pin++;
                         }
                     }
@@ -241,8 +240,7 @@ namespace Common.SimpleImageProcessing
                         var pin = (ushort*)hin.Ptr(0);
                         for (int k = 0; k < result.data.Length; k++)
                         {
-                            ushort x1 = *pin;
-                            result.data[k] = x1 / scaleOfColor;
+                            result.data[k] = *pin / scaleOfColor;
                             pin++;
                         }
                     }
@@ -321,8 +319,7 @@ namespace Common.SimpleImageProcessing
                             float f1 = img.data[k];
                             if (f1 < 0) { f1 = 0; }
                             if (f1 > 255) { f1 = 255; }
-                            byte x3 = (byte)f1;
-                            *pout = x3;
+                            *pout = (byte)f1;
                             pout++;
                         }
                     }
@@ -342,8 +339,7 @@ namespace Common.SimpleImageProcessing
                             if (f1 < 0) { f1 = 0; }
                             if (f1 > ushort.MaxValue) { f1 = ushort.MaxValue; }
 
-                            ushort x3 = (ushort)f1;
-                            *pout = x3;
+                            *pout = (ushort)f1;
                             pout++;
                         }
                     }

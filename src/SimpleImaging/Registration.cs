@@ -727,10 +727,8 @@ namespace Common.SimpleImageProcessing
             {
                 int registrationMethod = 2;
 
-                Img referenceImageSub = referenceImage;
-                Img newImageSub = newImage;
-                Img referenceImageAdjusted = referenceImageSub.Clone();
-                Img newImageAdjusted = newImageSub.Clone();
+                Img referenceImageAdjusted = referenceImage.Clone();
+                Img newImageAdjusted = newImage.Clone();
 
                 var newImagePlus = new ImagePlus(newImage.ToArtImage());
                 var sourceImagePlus = new ImagePlus(newImageAdjusted.ToArtImage());

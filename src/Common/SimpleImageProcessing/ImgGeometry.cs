@@ -139,17 +139,16 @@ namespace Common.SimpleImageProcessing
             var source_width = img.width;
             var source_height = img.height;
             var ratio = source_width / (float)dest_width;
-            var inv_ratio = ratio;
             float destData;
             var pixelX = 0;
             var pixelY = 0;
-            var dest_height = (int)(source_height / inv_ratio);
+            var dest_height = (int)(source_height / ratio);
             var dest = new Img(dest_width, dest_height, 0, img.Bits);
 
             for (var m = 0; m < dest_height; ++m)
             {
-                var yi = (int)(inv_ratio * m);
-                var dy = (inv_ratio * m) - yi;
+                var yi = (int)(ratio * m);
+                var dy = (ratio * m) - yi;
                 for (var n = 0; n < dest_width; ++n)
                 {
                     var xi = (int)(ratio * n);

@@ -57,7 +57,7 @@ namespace Common.SimpleImageProcessing
                         default:
                             continue;
                     }
-                    if (!(img.data[row * img.width + col] != 0)) continue;
+                    if (img.data[row * img.width + col] == 0) continue;
 
                     // state == 1
                     n2 = col;
@@ -91,7 +91,7 @@ namespace Common.SimpleImageProcessing
                         default:
                             continue;
                     }
-                    if (!(img.data[row * img.width + col] != 0)) continue;
+                    if (img.data[row * img.width + col] == 0) continue;
                     n2 = row;
                     LineInterpolateY(img, n1, n2, col);
                     state = 1;

@@ -26,8 +26,7 @@ namespace Common.SimpleImageProcessing
             Img im1 = CreateFrom(img1);
             Img im2 = CreateFrom(img2);
 
-            var ret = RegistrationX.Register(ImgFilter.Blur(im1, filterPixelSize), ImgFilter.Blur(im2, filterPixelSize), pixelerror, Strategy.SingleCenter);
-            return ret;
+            return RegistrationX.Register(ImgFilter.Blur(im1, filterPixelSize), ImgFilter.Blur(im2, filterPixelSize), pixelerror, Strategy.SingleCenter);
         }
 
         #endregion
@@ -42,7 +41,7 @@ namespace Common.SimpleImageProcessing
             int bits = adim.Image.Descriptor.Bits;
             int bytes = bits / 8;
             var im = new Img(width, height, 0, (Bitness)bits, "", "");
-            float imaxcolor = (float)(divideAllValuesByMaxColor? Common.SimpleImageProcessing.ImgStatistics.CalculateIntegerMaxColor(im) : 1);
+            float imaxcolor = (float)(divideAllValuesByMaxColor? ImgStatistics.CalculateIntegerMaxColor(im) : 1);
 
 
             if (bytes == 1)

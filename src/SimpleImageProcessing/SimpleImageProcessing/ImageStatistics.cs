@@ -80,7 +80,7 @@ namespace Common.SimpleImageProcessing
             float min, max;
             img.MinMax(out min, out max);
             if (rmse == 0)  // for small images p.ex. 4x4
-                return (float)max;
+                return max;
 
             return (float)(20 * Math.Log10(max_value / rmse));
         }
@@ -145,7 +145,7 @@ namespace Common.SimpleImageProcessing
             //  10log[(2^B -1)/MSE]2
             // 20Log10 [(2^n-1)/sqrt(mse)]
             float psnr  = (float)(10 * Math.Log10((max*max) / (MSE+0.0001)));
-                return (float)(psnr);
+                return psnr;
         }
 
         public static float Rmsd(this Img img, Img other)
@@ -255,7 +255,7 @@ namespace Common.SimpleImageProcessing
                 for (int i = 0; i < window.data.Length; i++)
                 {
                     window.data[i] = (float)(window.data[i] / sum);
-                    win.data[i] = (float)window.data[i];
+                    win.data[i] = window.data[i];
                 }
             }
             else
@@ -263,7 +263,7 @@ namespace Common.SimpleImageProcessing
                 for (int i = 0; i < window.data.Length; i++)
                 {
                     window.data[i] = (float)(1.0/(pixels));
-                    win.data[i] = (float)window.data[i];
+                    win.data[i] = window.data[i];
                 }
             }
 
@@ -374,7 +374,7 @@ namespace Common.SimpleImageProcessing
                 for (int i = 0; i < window.data.Length; i++)
                 {
                     window.data[i] = (float)(window.data[i] / sum);
-                    win.data[i] = (float)window.data[i];
+                    win.data[i] = window.data[i];
                 }
             }
             else
@@ -382,7 +382,7 @@ namespace Common.SimpleImageProcessing
                 for (int i = 0; i < window.data.Length; i++)
                 {
                     window.data[i] = (float)(1.0 / (pixels));
-                    win.data[i] = (float)window.data[i];
+                    win.data[i] = window.data[i];
                 }
                 var mult = (float)(Math.Sqrt(1.0 / pixels));
                 for (int y = 0; y < oned.Length; y++)
@@ -517,7 +517,7 @@ namespace Common.SimpleImageProcessing
                 for (int i = 0; i < window.data.Length; i++)
                 {
                     window.data[i] = (float)(window.data[i] / sum);
-                    win.data[i] = (float)window.data[i];
+                    win.data[i] = window.data[i];
                 }
             }
             else
@@ -525,7 +525,7 @@ namespace Common.SimpleImageProcessing
                 for (int i = 0; i < window.data.Length; i++)
                 {
                     window.data[i] = (float)(1.0 / (pixels));
-                    win.data[i] = (float)window.data[i];
+                    win.data[i] = window.data[i];
                 }
             }
 
