@@ -179,9 +179,9 @@ namespace Common.SimpleImageProcessing
 			int outw = outIm.width;
 			int outh = outIm.height;
 
-			int imethod = 1;
-			if(method.ToUpper() == "LANCZOS") imethod = 2;
-			if(method.ToUpper() == "LINEAR") imethod = 3;
+			int imethod = (int)LocalAverageMode.Gaussian;
+			if(method.ToUpper() == "LANCZOS") imethod = (int)LocalAverageMode.Lancozos10;
+			if(method.ToUpper() == "LINEAR") imethod = (int)LocalAverageMode.Triangle1;
 
 			Parallel.For(0, winY,  wy=>{
 			             for(int wx = 0; wx < winX; wx++)

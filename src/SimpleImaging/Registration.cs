@@ -714,7 +714,7 @@ namespace Common.SimpleImageProcessing
 
                 for (int i = 0; i < image.data.Length; i++)
                 {
-                    image.data[i] = (float)Math.Max(0, Math.Min(65535, Math.Round(offset + (image.data[i] - peakDelta - offset) * stretch)));
+                    image.data[i] = (float)Math.Max(0, Math.Min(ushort.MaxValue, Math.Round(offset + (image.data[i] - peakDelta - offset) * stretch)));
                 }
             }
         }
