@@ -81,8 +81,7 @@ namespace Common.SimpleImageProcessing
 			}
 
 			double dr = Math.Sqrt(2.0/Math.Sqrt(3.0)*(100.0/covProc));
-			double dc = dr;
-			sigma = (float)(sigmaKoef*dc);
+			sigma = (float)(sigmaKoef*dr);
 			
 			ImageProcessingInternalLogging.Info("d_ = {0:F3}", dr);
 			ImageProcessingInternalLogging.Info("sigma = {0:F3}", sigma);
@@ -152,10 +151,10 @@ namespace Common.SimpleImageProcessing
 									int wyc = wiy*M + M/2;
 									int wxc = wix*M + M/2;
 									
-									int dphi_ = 2*Math.Abs(y - wyc); // extended difference, multiply by 2 to not mitss point in centerwindow, which contain 2*L+1 square, not 2*M+1 square, (only easter egg)
-									int dphi = 2*Math.Abs(x - wxc);
+									int dy_ext = 2*Math.Abs(y - wyc); // extended difference, multiply by 2 to not mitss point in centerwindow, which contain 2*L+1 square, not 2*M+1 square, (only easter egg)
+									int dx_ext = 2*Math.Abs(x - wxc);
 									
-									if((wiy >= 0) && (wiy < winY) && (wix >= 0) && (wix < winX) && (dphi_ <= L) && (dphi <= L))
+									if((wiy >= 0) && (wiy < winY) && (wix >= 0) && (wix < winX) && (dy_ext <= L) && (dx_ext <= L))
 									{
 										wins[wiy, wix].Ids.Add(PID);
 									}
@@ -217,15 +216,12 @@ namespace Common.SimpleImageProcessing
 		
 		void FixOutPoints(Img src)
 		{
-			float minmax = MinValueRange;
-			float maxmax = MaxValueRange;
-			
 			for(int i = 0; i < src.data.Length; i++)
 			{
 				float v = src.data[i];
 				
-				if(v < minmax) src.data[i] = minmax;
-				if(v > maxmax) src.data[i] = maxmax;
+				if(v < MinValueRange) src.data[i] = MinValueRange;
+				if(v > MaxValueRange) src.data[i] = MaxValueRange;
 			}
 		}
 		
