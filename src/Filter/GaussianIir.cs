@@ -23,7 +23,7 @@ namespace Common.SimpleImageProcessing
       double q = sigma * sigma / (2.0 * numsteps);
       double a = (1.0 + 2 * q - Math.Sqrt(1.0 + 4.0 * q)) / (2.0 * q);
       float b = (float)a;
-      float denom = 1.0f;
+      float denom = (float)(1.0 / (1.0 - a));
       float norm = (float)Math.Pow(a / q, 2 * numsteps);
       long x = 0;
       long Y;

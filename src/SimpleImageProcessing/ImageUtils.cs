@@ -15,16 +15,18 @@ namespace Common.SimpleImageProcessing
         public static void MoveImage(AdornedImage im, double dx, double dy)
         {
             using (var ripl = new RIPL())
+            using (var matrix = new Matrix(1f, 0f, 0f, 1f, (float)dx, (float)dy))
             {
-                im.Image = ripl.Geometric.AffineTransform(im.Image, new Matrix(1f, 0f, 0f, 1f, (float)dx, (float)dy));
+                im.Image = ripl.Geometric.AffineTransform(im.Image, matrix);
             }
         }
 
         public static void MoveImage(AdornedImage im, int dx, int dy)
         {
             using (var ripl = new RIPL())
+            using (var matrix = new Matrix(1f, 0f, 0f, 1f, (float)dx, (float)dy))
             {
-                im.Image = ripl.Geometric.AffineTransform(im.Image, new Matrix(1f, 0f, 0f, 1f, (float)dx, (float)dy));
+                im.Image = ripl.Geometric.AffineTransform(im.Image, matrix);
             }
         }
 

@@ -208,7 +208,7 @@ namespace Common.SimpleImageProcessing
             int bits = Image.Descriptor.Bits;
             int bytes = bits / 8;
 
-            if ((result == null) || (result.width != w) || (result.height != h))
+            if ((result == null) || (result.width != w) || (result.height != h) || (result.Bits != (Bitness)bits))
             {
                 result = new Img(w, h, 0, (Bitness)bits);
             }

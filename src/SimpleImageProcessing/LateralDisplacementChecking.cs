@@ -33,7 +33,7 @@ namespace Common.SimpleImageProcessing
                 double Mx = Ex / n;
                 double My = Ey / n;
                 double corr = (Exy - n * Mx * My) / ((Math.Sqrt(Ex2 - n * Mx * Mx) * Math.Sqrt(Ey2 - n * My * My)));
-                r[yj] = (corr + 1) / 2;
+                r[yj] = double.IsNaN(corr) ? 1 : (corr + 1) / 2;
             }
             return r;
         }

@@ -273,7 +273,7 @@ namespace Common.SimpleImageProcessing
                         im = new Img(PixelWidth, PixelHeight, 0, Bitness.Gray8);
                         for (var i = 0; i < im.data.Length; i++)
                         {
-                            im.data[i] = pixelBuffer[i];
+                            im.data[i] = pixelBuffer[i * BytesPerPixel];
                         }
                     }
                     else if (BitsPerPixel == 16)
@@ -285,6 +285,11 @@ namespace Common.SimpleImageProcessing
                             im.data[i] = pixelBuffer[2 * count] + 256 * pixelBuffer[2 * count + 1];
                             count++;
                         }
+                    }
+                    else
+                    {
+                        LogFactory.IO.Error($"Error {BitsPerPixel} bits per pixel not supported: {filename}");
+                        return null;
                     }
 
                     try

@@ -19,7 +19,7 @@ namespace Common.SimpleImageProcessing
             var max_angle_deg = 180;
             var t = (int)(max_angle_deg / angle_deg_resolution);
             var angRes = max_angle_deg / (float)t;
-            var height = (int)(Math.Sqrt(img.width * img.width + img.height * img.height) / 2) + 1;
+            var height = (int)(Math.Sqrt(img.width * img.width + img.height * img.height) / 2 / distance_res) + 1;
             var v = new Img(t, height * 2, 0, Bitness.Gray8);
             for (var q = 0; q < t; q++)
             {
@@ -32,7 +32,7 @@ namespace Common.SimpleImageProcessing
                         var xx = x - (img.width / 2.0f);
                         var yy = y - (img.height / 2.0f);
                         double e = (xx * cosTheta) + (yy * sinTheta);
-                        var j = (int)(e + height);
+                        var j = (int)(e / distance_res + height);
                         v.data[j * v.width + q] += img.data[y * img.width + x];
                     }
             }

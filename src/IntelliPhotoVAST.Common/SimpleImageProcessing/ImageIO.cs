@@ -257,7 +257,7 @@ namespace Common.SimpleImageProcessing
 
                             if (description != "")
                             {
-                                var split = description.Split(new[] { "FEIMETADATASEPARATOR" }, StringSplitOptions.None);
+                                var split = description.Split(new[] { " FEIMETADATASEPARATOR " }, StringSplitOptions.None);
                                 if (split.Length >= 1) contextAsString = split[0];
                                 if (split.Length >= 2) metadataAsString = split[1];
                             }

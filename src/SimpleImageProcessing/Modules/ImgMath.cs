@@ -350,7 +350,7 @@ namespace Common.SimpleImageProcessing
         {
             float min, max;
             ImgStatistics.MinMax(img, out min, out max);
-            float k = (b - a) / (max - min);
+            float k = (b - a) / (max > min ? max - min : 1);
             for (int i = 0; i < img.data.Length; i++)
             {
                 float q = img.data[i];
@@ -593,7 +593,11 @@ namespace Common.SimpleImageProcessing
         {
             float[] floats = img.data;
             byte[] hashourdata = floats.Select(System.BitConverter.GetBytes).SelectMany(v => v).ToArray();
-            byte[] hash = md5.ComputeHash(hashourdata);
+            byte[] hash;
+            lock (md5)
+            {
+                hash = md5.ComputeHash(hashourdata);
+            }
             return System.BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
         }
     }

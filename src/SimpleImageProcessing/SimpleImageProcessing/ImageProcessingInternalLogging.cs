@@ -5,7 +5,7 @@ namespace Common.SimpleImageProcessing
     public static class ImageProcessingInternalLogging
     {
         private static readonly string defaultOriginator = "Common.SimpleImageProcessing";
-       private static string originator;
+       private static string originator = defaultOriginator;
         public static event DiagnosticEventHandler DiagnosticEvent;
         public static void Info(string messageFormat, params object[] args)
         {

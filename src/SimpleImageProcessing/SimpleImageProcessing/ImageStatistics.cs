@@ -219,8 +219,6 @@ namespace Common.SimpleImageProcessing
             const double sigma = 1.5;
             const int win_size = 11;
             const bool gaussian = false;
-            const double k1_ = 0.01;
-            const double k2_ = 0.03;
 
             var scale = img.height / 256.0;
 
@@ -229,9 +227,9 @@ namespace Common.SimpleImageProcessing
             // c1 = k1 * L)^2  c2 = (k2 * L)^2
             // 1% of L is taken for  c1
             // 3% of L is taken for  c2
-            var c1 = (Math.Pow(2, bitness) - 1) * k1_;
+            var c1 = (Math.Pow(2, bitness) - 1) * k1;
             c1 *= c1;
-            var c2 = (Math.Pow(2, bitness) - 1) * k2_;
+            var c2 = (Math.Pow(2, bitness) - 1) * k2;
             c2 *= c2;
             Img win = new Img(win_size, win_size, 0, Bitness.Gray8, "", "");
             Img window = new Img(win_size, win_size, 0, Bitness.Gray8, "", "");
@@ -342,15 +340,13 @@ namespace Common.SimpleImageProcessing
             const double sigma = 1.5;
             const int win_size = 11;
             const bool gaussian = false;
-            const double k1_ = 0.01;
-            const double k2_ = 0.03;
 
             var scale = img.height / 256.0;
 
             var bitness = Convert.ToInt32(img.Bits);          
-            var c1 = (Math.Pow(2, bitness) - 1) * k1_;
+            var c1 = (Math.Pow(2, bitness) - 1) * k1;
             c1 *= c1;
-            var c2 = (Math.Pow(2, bitness) - 1) * k2_;
+            var c2 = (Math.Pow(2, bitness) - 1) * k2;
             c2 *= c2;
             Img win = new Img(win_size, win_size, 0, Bitness.Gray8, "", "");
             Img window = new Img(win_size, win_size, 0, Bitness.Gray8, "", "");
@@ -484,15 +480,13 @@ namespace Common.SimpleImageProcessing
             const double sigma = 1.5;
             const int win_size = 11;
             const bool gaussian = false;
-            const double k1_ = 0.01;
-            const double k2_ = 0.03;
 
             var scale = img.height / 256.0;
 
             var bitness = Convert.ToInt32(img.Bits);
-            var c1 = (Math.Pow(2, bitness) - 1) * k1_;
+            var c1 = (Math.Pow(2, bitness) - 1) * k1;
             c1 *= c1;
-            var c2 = (Math.Pow(2, bitness) - 1) * k2_;
+            var c2 = (Math.Pow(2, bitness) - 1) * k2;
             c2 *= c2;
             Img win = new Img(win_size, win_size, 0, Bitness.Gray8, "", "");
             Img window = new Img(win_size, win_size, 0, Bitness.Gray8, "", "");
@@ -706,7 +700,8 @@ namespace Common.SimpleImageProcessing
 
         public static Img CreateHistogramImage(long[] hist256, int w, int h)
         {
-            Img histImage = new Img(256, 120, 255, Bitness.Gray8, "", "");
+            Img histImage = new Img(w, h, 255, Bitness.Gray8, "", "");
+            double max_hight = h * 5.0 / 6.0;
 
             long hist_sum = 0;
             long hist_max = 0;
@@ -717,13 +712,13 @@ namespace Common.SimpleImageProcessing
                 if (i == 0 || val > hist_max)
                     hist_max = val;
             }
-            double scale_factor = 100.0 / ((double)hist_max*5.0/6.0);
+            double scale_factor = max_hight / ((double)hist_max*5.0/6.0);
             for (var i = 0; i < 256; i++)
             {
                 var hight = scale_factor * hist256[i];
                 if (hight < 0) hight = 0;
-                if (hight > 100) hight = 100;
-                ImgDrawing.DrawVLine(histImage, i, histImage.height-1, histImage.height-1 - (int)hight, 0);
+                if (hight > max_hight) hight = max_hight;
+                ImgDrawing.DrawVLine(histImage, i * w / 256, histImage.height-1, histImage.height-1 - (int)hight, 0);
 
             }
             return histImage;
